@@ -17,13 +17,14 @@ while (true)
     var ctx = await listener.GetContextAsync();
     var res = ctx.Response;
     string path = ctx.Request.Url!.AbsolutePath;
-    string file = Path.GetFullPath(Path.Combine(root, Uri.UnescapeDataString(path.Substring(Math.Min(path.Length, 7)))));
+    string rel = path.StartsWith("/files/") ? Uri.UnescapeDataString(path["/files/".Length..]) : "";
+    string file = Path.GetFullPath(Path.Combine(root, rel));
     byte[] body = [];
     if (path == "/api/health")
         body = Encoding.UTF8.GetBytes("ok");
     else if (path == "/api/manifest/app")
         body = Encoding.UTF8.GetBytes(Manifest(root));
-    else if (path.StartsWith("/files/") && file.StartsWith(root + Path.DirectorySeparatorChar) && File.Exists(file))
+    else if (rel != "" && file.StartsWith(root + Path.DirectorySeparatorChar) && File.Exists(file))
         body = File.ReadAllBytes(file);
     else
         res.StatusCode = 404;

@@ -98,8 +98,7 @@ public sealed class LoaderTests : IDisposable
     void AssertLaunched()
     {
         string marker = Path.Combine(AppDir, "launched.txt");
-        for (int i = 0; i < 150 && !File.Exists(marker); i++) Thread.Sleep(200);
-        Thread.Sleep(200);
+        for (int i = 0; i < 150 && !(File.Exists(marker) && new FileInfo(marker).Length > 0); i++) Thread.Sleep(200);
         Assert.Equal(AppDir, File.ReadAllText(marker).Trim());
     }
 
