@@ -57,9 +57,9 @@ namespace UlibkaLoader
                 BeginInvoke(new Action(() => SetProgress(done)));
                 return;
             }
-            // Progress is scaled to the bar's fixed 0..1000 range and capped at 1000, e.g. 250 of
+            // Progress is scaled to the bar's fixed 0..Maximum range and capped at Maximum, e.g. 250 of
             // 1000 bytes gives 250. A negative done gives a negative value, which the bar rejects.
-            _bar.Value = (int)Math.Min(1000, (done * 1000L) / _max);
+            _bar.Value = (int)Math.Min(_bar.Maximum, done * _bar.Maximum / _max);
         }
     }
 }
